@@ -96,9 +96,12 @@ public class PluginTests : IDisposable
     {
         Program.Start("lobby 1 1/4 name=Top;HostAddress=11", "lobby 2 1/4 name=New;HostAddress=12", "lobby 3 1/4 HostAddress=13",
             "score 13 50", "score 11 700");
-        Assert.Equal("1 Top #1 (700)\n3 Empty #2 (50)\n2 New (Unranked)\n", Run("open"));
+        string ranked = "1 Top #1 (700)\n3 Empty #2 (50)\n2 New (Unranked)\n";
+        Assert.Equal(ranked, Run("open"));
         Run("set ShowHostRankInLobbyName false");
         Assert.Equal("1 Top\n3 \n2 New\n", Run("list"));
+        Run("set ShowHostRankInLobbyName true");
+        Assert.Equal(ranked, Run("list"));
     }
 
     [Fact]
@@ -136,7 +139,7 @@ public class PluginTests : IDisposable
     public void Tooltip_RebuiltWithYesNoCountsFriendAndRank()
     {
         Program.Start("lobby 1 1/4 name=A;HostAddress=11;MidMatch=true;UsingOutlines=true;HostKickCount=2;BannedPlayerCount=3",
-            "lobby 2 1/4 name=B;HostAddress=12", "friend 11", "score 11 900");
+            "lobby 2 1/4 name=B;HostAddress=12;BannedPlayerCount=-1", "friend 11", "score 11 900");
         Run("open");
         Assert.Equal("Mid Match: Yes\nUsing Swapper: No\nUsing Randomizer: No\nUsing Outlines: Yes\nFriendly Fire: No\n"
             + "Host Kicks: 2\nHost Bans: 3\nSteam Friend: Yes\nHost Rank: #1\nHost Score: 900\n", Run("hover 1"));
