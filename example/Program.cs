@@ -106,8 +106,6 @@ public static class Program
             case "quit":
                 UnityEngine.Object.Destroy(_manager);
                 return false;
-            case "":
-                break;
             default:
                 Console.WriteLine($"Unknown command: {command}");
                 break;
