@@ -16,11 +16,10 @@ public static class Program
     public static void Main(string[] args)
     {
         Start(File.ReadAllLines(args[0]));
-        string command;
-        while ((command = Console.ReadLine()) != null && Run(command))
+        // The end of input quits as "quit" does.
+        while (Run(Console.ReadLine() ?? "quit"))
         {
         }
-        Run("quit");
     }
 
     public static void Start(params string[] data)
