@@ -403,7 +403,7 @@ namespace MatchFilter
             var userData = HeathenEngineering.SteamworksIntegration.UserData.Get(hostSteamId);
             lbManager.leaderboard.GetEntries(
                 new[] { userData },
-                new Action<HeathenEngineering.SteamworksIntegration.LeaderboardEntry[], bool>((results, error) =>
+                (results, error) =>
                 {
                     // Removed before any processing so that an exception in the callback cannot
                     // leave the host marked as in flight and block all later fetches for it.
@@ -443,7 +443,7 @@ namespace MatchFilter
                     {
                         Log.LogError($"[MatchFilter] Error processing leaderboard callback for host {hostSteamId}: {ex}");
                     }
-                }));
+                });
         }
 
         public static int GetLobbyScore(GameObject lobbyGo)
