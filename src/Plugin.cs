@@ -424,12 +424,12 @@ namespace MatchFilter
 
                         if (PendingUiUpdates.TryGetValue(hostSteamId, out var list))
                         {
-                            foreach (var e in list)
+                            foreach (var entry in list)
                             {
-                                if (e != null && e.lobbyNameText != null)
+                                if (entry != null && entry.lobbyNameText != null)
                                 {
-                                    string bName = string.IsNullOrEmpty(e.lobbyName) ? "Empty" : e.lobbyName;
-                                    e.lobbyNameText.text = FormatRankName(bName, info);
+                                    string baseName = string.IsNullOrEmpty(entry.lobbyName) ? "Empty" : entry.lobbyName;
+                                    entry.lobbyNameText.text = FormatRankName(baseName, info);
                                 }
                             }
                             // The pending list is dropped only after a reply, so entries queued
